@@ -35,6 +35,26 @@ namespace MatricesTutorial
 		public MyMesh mesh;
 		public bool inAir = false;
 
+		/// <summary>
+		/// Loads the car mesh on Racer.device and starts the car above the start of the road,
+		/// heading along it. Sizes suit the track's scale of 20 and the chase camera's 100 back.
+		/// </summary>
+		public Car(string fileName, Racer form)
+		{
+			mesh = new MyMesh(fileName, Matrix.Identity, Matrix.Identity, Racer.device, true);
+			cam = new Vector3(0, 50, 0);
+			camDown = new Vector3(0, -1, 0);
+			camForward = new Vector3(0, 0, 1);
+			camHeight = 5;
+			camLength = 8;
+			gravity = 0.5f;
+			carAcceleration = 0.2f;
+			carDeceleration = 0.1f;
+			rotateSpeed = 2;
+			initializeSounds(form);
+			soundOn = true;
+		}
+
 		public void initializeSounds(System.Windows.Forms.Form frm)
 		{
 			soundDevice = new Device();
