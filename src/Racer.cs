@@ -113,10 +113,10 @@ namespace MatricesTutorial
 		public void initializeDevice(Object sender, EventArgs e)
 		{
 			Device dev = (Device)sender;
-			// Aspect 1.0 does not match the 630x423 client area, so the image is stretched
-			// horizontally. The very far plane lowers depth precision across the scene.
+			// The aspect is the client area's width over its height, so the image is not
+			// stretched. The very far plane lowers depth precision across the scene.
 			dev.Transform.Projection = Matrix.PerspectiveFovLH((float)Math.PI / 4,
-				1.0f, 0.1f, 100000000.0f);
+				(float)this.ClientSize.Width / this.ClientSize.Height, 0.1f, 100000000.0f);
 			// Culling is off so the inside of the loop and both faces of the track are drawn.
 			dev.RenderState.CullMode = Cull.None;
 			dev.RenderState.ZBufferEnable = true;

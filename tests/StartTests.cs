@@ -1,61 +1,20 @@
-// The start and the collision test, through the game's own classes. They need a display
-// (xvfb-run) and run in the build folder, which holds models/, sounds/ and textures/.
+// The start and the collision test, through the game's own classes.
 using System;
-using System.IO;
-using System.Reflection;
 using Microsoft.DirectX;
-using Microsoft.DirectX.Direct3D;
 using Xunit;
-
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace MatricesTutorial.Tests
 {
-	public class StartTests : IDisposable
+	public class StartTests : GameTest
 	{
-		protected readonly Racer racer = new Racer();
-
-		public StartTests()
-		{
-			Environment.CurrentDirectory = AppDomain.CurrentDomain.BaseDirectory;
-			Racer.forwardKey = Racer.backKey = Racer.leftKey = Racer.rightKey = false;
-			Racer.cameraMode = Racer.CAMERA_BACK;
-		}
-
-		public void Dispose()
-		{
-			racer.Dispose();
-		}
-
-		protected static object Field(object owner, string name)
-		{
-			return owner.GetType().GetField(name, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
-		}
-
-		protected void Call(string method)
-		{
-			typeof(Racer).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(racer, null);
-		}
-
-		// Copies the shipped data into an empty folder, less what is left out, and starts there.
-		protected string Without(string folder)
-		{
-			string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
-			foreach (string data in new[] { "models", "sounds", "textures" })
-				if (data != folder)
-					foreach (string file in Directory.GetFiles(data))
-						File.Copy(file, Path.Combine(Directory.CreateDirectory(Path.Combine(dir, data)).FullName, Path.GetFileName(file)));
-			Directory.CreateDirectory(dir);
-			Environment.CurrentDirectory = dir;
-			return dir;
-		}
-
 		[Fact]
-		public void StartLoadsTrackAndCar()
+		public void StartLoadsTrackAndCarWithProjectionOfClientArea()
 		{
 			Assert.True(racer.InitializeDirectX());
 			Assert.NotNull(Field(racer, "road"));
 			Assert.NotNull(((Car) Field(racer, "car")).mesh);
+			Assert.Equal(Matrix.PerspectiveFovLH((float) Math.PI / 4, (float) racer.ClientSize.Width / racer.ClientSize.Height,
+				0.1f, 100000000.0f), Racer.device.Transform.Projection);
 		}
 
 		[Fact]
@@ -63,6 +22,14 @@ namespace MatricesTutorial.Tests
 		{
 			Without("models");
 			Assert.False(racer.InitializeDirectX());
+		}
+
+		[Fact]
+		public void StartWithoutTexturesLeavesTrackUntextured()
+		{
+			Without("textures");
+			Assert.True(racer.InitializeDirectX());
+			Assert.Null(((Array) Field(Field(racer, "road"), "meshTextures")).GetValue(0));
 		}
 
 		[Fact]
