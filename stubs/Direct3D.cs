@@ -228,11 +228,11 @@ namespace Microsoft.DirectX.Direct3D
 		{
 			Options.Value = options;
 			this.vertices = vertices;
-			// Without Use32Bit the indices are 16-bit, as D3DX keeps them.
 			this.indices = indices;
 			NumberVertices = vertices.Length;
 			NumberFaces = indices.Length / 3;
 			VertexBuffer = new GraphicsBuffer(vertices);
+			// Without Use32Bit the indices are 16-bit, as D3DX keeps them.
 			IndexBuffer = new GraphicsBuffer((options & MeshFlags.Use32Bit) != 0 ? (Array) indices : indices.Select(i => (short) i).ToArray());
 		}
 
