@@ -42,8 +42,11 @@ namespace MatricesTutorial.Tests
 			string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
 			foreach (string data in new[] { "models", "sounds", "textures" })
 				if (data != folder)
+				{
+					string copy = Directory.CreateDirectory(Path.Combine(dir, data)).FullName;
 					foreach (string file in Directory.GetFiles(data))
-						File.Copy(file, Path.Combine(Directory.CreateDirectory(Path.Combine(dir, data)).FullName, Path.GetFileName(file)));
+						File.Copy(file, Path.Combine(copy, Path.GetFileName(file)));
+				}
 			Environment.CurrentDirectory = dir;
 		}
 	}
