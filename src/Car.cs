@@ -92,8 +92,9 @@ namespace MatricesTutorial
 					engineBuffer.Volume = 0;
 				}
 				// Pitch rises with speed: at a 22050 Hz sample rate and moveSpeed 2, frequency is
-				// 26050. Negative speed lowers it, so reversing sounds deeper.
-				engineBuffer.Frequency = engineBuffer.Format.SamplesPerSecond + (int) (moveSpeed * 2000);
+				// 26050. Negative speed lowers it, so reversing sounds deeper, down to 100 Hz, the
+				// lowest frequency DirectSound accepts.
+				engineBuffer.Frequency = Math.Max(100, engineBuffer.Format.SamplesPerSecond + (int) (moveSpeed * 2000));
 				// Play is called every frame; with Looping on a buffer already playing it only
 				// keeps it running.
 				engineBuffer.Play(0, BufferPlayFlags.Looping);

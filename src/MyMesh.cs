@@ -16,7 +16,7 @@ namespace MatricesTutorial
 		private ExtendedMaterial[] meshMaterials; 
 		private Microsoft.DirectX.Direct3D.Texture[] meshTextures; 
 		public CustomVertex.PositionOnly[] meshVertices;
-		public short[] indData;
+		public ushort[] indData;
 
 		public Matrix adjustMatrix;
 		public Matrix locationMatrix;
@@ -40,18 +40,20 @@ namespace MatricesTutorial
 				meshVertices = (CustomVertex.PositionOnly[]) workMesh.VertexBuffer.Lock(0, typeof(CustomVertex.PositionOnly), LockFlags.None, workMesh.NumberVertices);
 				for(int i = 0; i < meshVertices.Length; i++)
 					meshVertices[i].SetPosition(Vector3.TransformCoordinate(meshVertices[i].GetPosition(), worldMatrix));
-				// Indices come from the mesh loaded without Use32Bit, so they fit short; the mesh
+				// Indices come from the mesh loaded without Use32Bit, so they fit ushort; the mesh
 				// is reloaded with 32-bit indices afterwards only for drawing.
-				indData = (short[]) this.mesh.IndexBuffer.Lock(0, typeof(short), LockFlags.None, workMesh.NumberFaces * 3);
+				indData = (ushort[]) this.mesh.IndexBuffer.Lock(0, typeof(ushort), LockFlags.None, workMesh.NumberFaces * 3);
 				workMesh.Dispose();
 			} 
 			catch (Exception e) 
 			{
 				Console.WriteLine("vertex buffer error");
 				Console.WriteLine(e.StackTrace);
+				throw;
 			}
 			
 			//load the mesh again with 32-bit indices for drawing
+			this.mesh.Dispose();
 			this.mesh = Microsoft.DirectX.Direct3D.Mesh.FromFile(file, MeshFlags.Use32Bit, dev, out meshMaterials); 
 
 			//load the textures of the mesh

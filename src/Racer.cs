@@ -57,6 +57,9 @@ namespace MatricesTutorial
 					keyb.Dispose(); 
 					Console.WriteLine("keyb disposed");
 				}
+				// Disposing the device also releases the font, meshes and textures made on it.
+				if( device != null )
+					device.Dispose();
 
 				Console.WriteLine("end of dispose");	
 			}	
@@ -114,9 +117,10 @@ namespace MatricesTutorial
 		{
 			Device dev = (Device)sender;
 			// The aspect is the client area's width over its height, so the image is not
-			// stretched. The very far plane lowers depth precision across the scene.
+			// stretched. Near 1 and far 100000 span the scaled track while keeping the depth range
+			// narrow enough for the 24-bit depth buffer.
 			dev.Transform.Projection = Matrix.PerspectiveFovLH((float)Math.PI / 4,
-				(float)this.ClientSize.Width / this.ClientSize.Height, 0.1f, 100000000.0f);
+				(float)this.ClientSize.Width / this.ClientSize.Height, 1.0f, 100000.0f);
 			// Culling is off so the inside of the loop and both faces of the track are drawn.
 			dev.RenderState.CullMode = Cull.None;
 			dev.RenderState.ZBufferEnable = true;

@@ -140,6 +140,11 @@ namespace Microsoft.DirectX.Direct3D
 			using (Graphics g = window.CreateGraphics())
 				g.DrawImage(frame, window.ClientRectangle);
 		}
+
+		public void Dispose()
+		{
+			frame.Dispose();
+		}
 	}
 
 	public class Font
@@ -232,8 +237,8 @@ namespace Microsoft.DirectX.Direct3D
 			NumberVertices = vertices.Length;
 			NumberFaces = indices.Length / 3;
 			VertexBuffer = new GraphicsBuffer(vertices);
-			// Without Use32Bit the indices are 16-bit, as D3DX keeps them.
-			IndexBuffer = new GraphicsBuffer((options & MeshFlags.Use32Bit) != 0 ? (Array) indices : indices.Select(i => (short) i).ToArray());
+			// Without Use32Bit the indices are unsigned 16-bit, as D3DX keeps them.
+			IndexBuffer = new GraphicsBuffer((options & MeshFlags.Use32Bit) != 0 ? (Array) indices : indices.Select(i => (ushort) i).ToArray());
 		}
 
 		public static Mesh FromFile(string filename, MeshFlags options, Device device, out ExtendedMaterial[] materials)

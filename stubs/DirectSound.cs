@@ -32,7 +32,20 @@ namespace Microsoft.DirectX.DirectSound
 	{
 		public readonly WaveFormat Format;
 		public BufferStatus Status;
-		public int Volume, Frequency;
+		public int Volume;
+		int frequency;
+
+		// Software buffers play at 100 to 200000 Hz; DirectSound refuses any other rate.
+		public int Frequency
+		{
+			get { return frequency; }
+			set
+			{
+				if (value < 100 || value > 200000)
+					throw new ArgumentException("Frequency is out of range");
+				frequency = value;
+			}
+		}
 
 		public Buffer(string fileName, Device parent)
 		{

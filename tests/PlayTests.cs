@@ -1,6 +1,8 @@
 // The jobs of the running game, through Racer's own frame (Render), menus and keyboard.
 using System;
 using System.Diagnostics;
+using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 using Microsoft.DirectX;
@@ -35,6 +37,16 @@ namespace MatricesTutorial.Tests
 			Assert.False(car.inAir);
 			Assert.Equal(car.camHeight, car.cam.Y, 3);
 			Assert.Equal(-1, car.camDown.Y, 5);
+
+			// A track whose faces use vertices past 32767, at y -2.
+			string big = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".x");
+			File.WriteAllText(big, "xof 0303txt 0032\nMesh {\n32772;\n" + string.Concat(Enumerable.Repeat("0;0;0;,\n", 32768))
+				+ "-9;-2;-9;, -9;-2;9;, 9;-2;9;, 9;-2;-9;;\n1;\n4;32768,32769,32770,32771;;\n}\n");
+			MyMesh track = new MyMesh(big, Matrix.Identity, Matrix.Identity, Racer.device, false);
+			for (int i = 0; i < 5; i++)
+				car.calculateTerrainIntercept(track);
+			Assert.False(car.inAir);
+			Assert.Equal(car.camHeight - 2, car.cam.Y, 3);
 		}
 
 		[Fact]
@@ -121,6 +133,9 @@ namespace MatricesTutorial.Tests
 			Racer.backKey = true;
 			Frames(6);
 			Assert.True(car.engineBuffer.Frequency < 22050);
+			car.moveSpeed = -car.carMaxSpeed;
+			Frames(1);
+			Assert.Equal(100, car.engineBuffer.Frequency);
 		}
 
 		[Fact]

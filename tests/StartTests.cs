@@ -14,7 +14,7 @@ namespace MatricesTutorial.Tests
 			Assert.NotNull(Field(racer, "road"));
 			Assert.NotNull(((Car) Field(racer, "car")).mesh);
 			Assert.Equal(Matrix.PerspectiveFovLH((float) Math.PI / 4, (float) racer.ClientSize.Width / racer.ClientSize.Height,
-				0.1f, 100000000.0f), Racer.device.Transform.Projection);
+				1.0f, 100000.0f), Racer.device.Transform.Projection);
 		}
 
 		[Fact]
