@@ -138,14 +138,14 @@ namespace MatricesTutorial
 						return 0;
 				}
 
-				Vector3 AQ = P - A;
-				t = Vector3.Dot(AQ, N);
+				Vector3 AP = P - A;
+				t = Vector3.Dot(AP, N);
 				// t, u and v are kept unscaled by d until they pass the bounds, so only one
 				// division is done for a hit.
 				if (t < 0.0f || t > d) 
 					return 0;
 				
-				Vector3 e = Vector3.Cross(QP, AQ);
+				Vector3 e = Vector3.Cross(QP, AP);
 				u = Vector3.Dot(AC, e);
 				if (u < 0.0f || u > d) 
 					return 0;
