@@ -108,7 +108,7 @@ namespace MatricesTutorial
 		/// </summary>
 		public void calculateTerrainIntercept(MyMesh mesh)
 		{
-			Vector3 holder = new Vector3();
+			Vector3 axis = new Vector3();
 			downSpeed = downSpeed + gravity;
 			Vector3 testVector = camDown * (camHeight + downSpeed);
 			int intersect = 0;
@@ -140,12 +140,12 @@ namespace MatricesTutorial
 				{
 					cam = cam + testVector * dist - camDown * camHeight;
 					collision = true;
-					holder = Vector3.Cross(camForward, normal);
+					axis = Vector3.Cross(camForward, normal);
 					// Rotating the normal a quarter turn about Cross(camForward, normal) gives a
 					// heading that lies in the surface plane.
 					camForward = 
 						Vector3.TransformCoordinate(normal,
-						Matrix.RotationAxis(holder, (float) (-Math.PI / 2)));
+						Matrix.RotationAxis(axis, (float) (-Math.PI / 2)));
 					camForward.Normalize();
 					newDownVector = normal;
 				}
