@@ -255,16 +255,17 @@ namespace MatricesTutorial
 		/// </summary>
 		public Matrix getBackCamera()
 		{
-			//calculate a, b, and c components for the camera's distance from the car
-			float az = (float) Math.Sqrt(Math.Pow(camForward.X, 2) + Math.Pow(camForward.Z, 2));
+			//calculate the x and z components of the camera's distance behind the car
+			float flatLength = (float) Math.Sqrt(Math.Pow(camForward.X, 2) + Math.Pow(camForward.Z, 2));
 			// Asin only covers -90..90 degrees, so headings with negative Z are mirrored to
-			// recover the full yaw. If the heading is vertical, az is 0 and this divides by zero.
-			float by = (float) Math.Asin(camForward.X / az);
+			// recover the full yaw. If the heading is vertical, flatLength is 0 and this divides
+			// by zero.
+			float yaw = (float) Math.Asin(camForward.X / flatLength);
 			if (camForward.Z < 0)
-				by = (float) Math.PI - by;
-			float v = (float) (100 * Math.Sin(by));
-			float b = (float) (100 * Math.Cos(by));
-			Vector3 des = new Vector3(cam.X - v, cam.Y + 25, cam.Z - b);
+				yaw = (float) Math.PI - yaw;
+			float behindX = (float) (100 * Math.Sin(yaw));
+			float behindZ = (float) (100 * Math.Cos(yaw));
+			Vector3 des = new Vector3(cam.X - behindX, cam.Y + 25, cam.Z - behindZ);
 
 			Vector3 nextCam = des - this.camera;
 			if (nextCam.Length() > 100)
