@@ -295,19 +295,6 @@ namespace MatricesTutorial
 
 		public void render()
 		{
-			//calculate rotation angles for camera
-			float az = (float) Math.Sqrt(Math.Pow(camForward.X, 2) + Math.Pow(camForward.Z, 2));
-			float axyz = (float) Math.Asin(camForward.X / az);
-			if (camForward.Z < 0)
-				axyz = (float) Math.PI - axyz;
-
-			float ayz = (float) Math.Asin(camForward.Y / az);
-
-			Vector3 vecLeft = Vector3.Cross(camDown, camForward);
-			vecLeft.Normalize();
-			az = (float) vecLeft.Length();
-			float azy = (float) Math.Asin(vecLeft.Y / az);
-
 			// The inverse of the driver's view matrix is the car's world placement, so the model
 			// always matches cam, camForward and camDown.
 			mesh.locationMatrix = Matrix.Invert(Matrix.LookAtLH(cam, cam + camForward, 
