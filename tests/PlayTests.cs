@@ -1,4 +1,4 @@
-// The jobs of the running game, through Racer's own frame (Render), menus and keyboard.
+// The running game, through Racer's own frame (Render), menus and keyboard.
 using System;
 using System.Diagnostics;
 using System.IO;
